@@ -212,7 +212,7 @@ namespace Agilent.SA.InstCommonServices
                     return false;
                 }
 
-                success = _entries.UnpackData(deserializedObj, shouldUnifyExisting: false, shouldBeUnified: true);
+                success = _entries.UnpackData(deserializedObj, checkSerializer: false, clear: true);
             }
             else
             {
@@ -300,7 +300,7 @@ namespace Agilent.SA.InstCommonServices
 
         internal SSFormattedEntry CreateSerializedData()
         {
-            object[] objArray = this._entries.Pack(shouldUnifyExisting: false);
+            object[] objArray = this._entries.Pack(addSerializer: false);
 
             byte[] buff = new Byte[0];
             if (objArray != null)
