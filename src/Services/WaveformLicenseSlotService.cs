@@ -821,7 +821,7 @@ namespace Agilent.SA.InstCommonServices
                             }
                         }
                         else
-                            sb.AppendFormat(" expected int[], got {0}", wfmMetadata[0].GetType().Name);
+                            sb.AppendFormat(" expected int[], got {0}", wfmMetadata[1].GetType().Name);
                     }
                }
             }
