@@ -352,6 +352,10 @@ namespace Agilent.SA.InstCommonServices
                     if (2 < counts.Length) _trialSlotCount = counts[2];
                 }
             }
+            NotifyPropertyChanged(() => SlotsAvailableText, SlotsAvailableText, TraceLevel.Verbose);
+            NotifyPropertyChanged(() => SlotsInTrialText, SlotsInTrialText, TraceLevel.Verbose);
+            NotifyPropertyChanged(() => SlotsUsedText, SlotsUsedText, TraceLevel.Verbose);
+            NotifyPropertyChanged(() => SlotDataTimestamp, SlotDataTimestamp, TraceLevel.Verbose);
         }
         private bool SaveMetadata()
         {
