@@ -423,10 +423,10 @@ namespace Agilent.SA.InstCommonServices
                     Thread.Sleep(1000); // 1 second
                     if (_exiting) { return; }
                 }
+                _messagePosted.Reset();
                 if (_currentStatus != String.Empty)
                 {
                     _currentStatus = String.Empty;
-                    _messagePosted.Reset();
                     this.NotifyPropertyChanged(() => CurrentStatus, _currentStatus);
                 }
             }
