@@ -572,23 +572,27 @@ namespace Agilent.SA.InstCommonServices
                 }
             }
 
+            Thread writeThread;
             lock (m_logStateLock) {
                 m_joiningDebugWriteThread = true;
                 Thread.Sleep(10); // give it a chance to realize it should now exit before we join
                 m_entryReadyForDebugWrite.Set(); // wake the write thread so it sees the join flag
-                if (m_debugWriteThread == null) {
-                    return;
-                }
+                writeThread = m_debugWriteThread;
+            }
+            if (writeThread == null) {
+                return;
+            }
 
-                // block until the thread stops
-                try {
-                    m_debugWriteThread.Join();
-                }
-                catch( Exception ex ) {
-                    Trace.WriteLine(string.Format("{0} caught trying to join DebugWriteThread: {1}", ex.GetType().Name, ex.Message), DebugName);
-                    // deemed not critical
-                }
+            // block until the thread stops; outside the lock, which the write thread takes to finish its entry
+            try {
+                writeThread.Join();
+            }
+            catch( Exception ex ) {
+                Trace.WriteLine(string.Format("{0} caught trying to join DebugWriteThread: {1}", ex.GetType().Name, ex.Message), DebugName);
+                // deemed not critical
+            }
 
+            lock (m_logStateLock) {
                 m_debugWriteThread = null;
                 m_debugWriteQueue.Clear();
                 m_stopDebugWriteThread = m_disposed; // for real if disposing
