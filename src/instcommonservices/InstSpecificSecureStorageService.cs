@@ -710,6 +710,12 @@ namespace Agilent.SA.InstCommonServices
             {
                 _writeInProcess = false;
                 SSRemainingBytes = bytesFree;
+                if (_pendingSSWrites.Count > 0)
+                {
+                    // data queued after the write loop ended, while this write was still in process
+                    _writeInProcess = true;
+                    Task.Factory.StartNew(() => { DoSecureStorageWrite(); });
+                }
             }
             NotifyPropertyChanged(() => SSLastStatusText, SSLastStatusText);
 
