@@ -4,11 +4,11 @@ namespace Agilent.SA.InstCommonServices
 {
     public class InstCommonServicesShim : ShimBase, IInstCommonServices, ICommonServiceStartupComplete
     {
-        private IInstCommonServices _implemenation;
+        private IInstCommonServices _implementation;
 
         public InstCommonServicesShim(IInstCommonServices implementation)
         {
-            _implemenation = implementation;
+            _implementation = implementation;
         }
 
 
@@ -17,8 +17,7 @@ namespace Agilent.SA.InstCommonServices
 
         public bool StartupComplete {
             get {
-                var result = (_implemenation as ICommonServiceStartupComplete).StartupComplete;
-                return result;
+                return (_implementation as ICommonServiceStartupComplete).StartupComplete;
             }
         }
         #endregion // ICommonServiceStartupComplete implementation
@@ -32,19 +31,19 @@ namespace Agilent.SA.InstCommonServices
         public void AnnounceXsaStart(int procId, string procConfigName)
         {
             DebugReport("AnnounceXsaStart", procId, procConfigName);
-            _implemenation.AnnounceXsaStart(procId, procConfigName);
+            _implementation.AnnounceXsaStart(procId, procConfigName);
         }
 
         public void AnnounceXsaExiting(int procId, string procConfigName)
         {
             DebugReport("AnnounceXsaExiting", procId, procConfigName);
-            _implemenation.AnnounceXsaExiting(procId, procConfigName);
+            _implementation.AnnounceXsaExiting(procId, procConfigName);
         }
 
         public void RegisterMdnsMediatorServices(int procId, string procConfigName, int services, int scpiTelnetPort)
         {
             DebugReport("RegisterMdnsMediatorServices", procConfigName, string.Format("services={0}, telnet={1}", services, scpiTelnetPort));
-            _implemenation.RegisterMdnsMediatorServices(procId, procConfigName, services, scpiTelnetPort);
+            _implementation.RegisterMdnsMediatorServices(procId, procConfigName, services, scpiTelnetPort);
         }
 
         public void ForceExitIfRequired(int procId, string procName, int gracePeriod)
@@ -52,18 +51,17 @@ namespace Agilent.SA.InstCommonServices
             var debugInfo = string.Format("Received ForceExitIfRequired from PID {0}, name '{1}' with grace period {2} ms", procId, procName, gracePeriod);
             DebugReport(debugInfo);
 
-            _implemenation.ForceExitIfRequired(procId, procName, gracePeriod);
+            _implementation.ForceExitIfRequired(procId, procName, gracePeriod);
         }
 
         public bool ShowStatus {
             get {
-                var value = _implemenation.ShowStatus;
-                return value;
+                return _implementation.ShowStatus;
             }
             set {
-                if (value != _implemenation.ShowStatus) {
+                if (value != _implementation.ShowStatus) {
                     DebugReport(string.Format("Changing ShowStatus value to {0}", value));
-                    _implemenation.ShowStatus = value;
+                    _implementation.ShowStatus = value;
                 }
             }
         }
@@ -72,7 +70,7 @@ namespace Agilent.SA.InstCommonServices
         {
             System.DateTime startTime = System.DateTime.Now;
             DebugReport(string.Format("WaitForSiclReady() starting with timeout = {0} ms", timeout));
-            var result = _implemenation.WaitForSiclReady(timeout);
+            var result = _implementation.WaitForSiclReady(timeout);
             DebugReport(string.Format("WaitForSiclReady() returning {0} after {1} seconds", result, (System.DateTime.Now - startTime).TotalSeconds.ToString("#,##0.0")));
             return result;
         }
