@@ -437,7 +437,7 @@ namespace Agilent.SA.InstCommonServices
                     }
                     else
                     {
-                        ProcessDataLineItem item = new ProcessDataLineItem(process, "N/A");
+                        ProcessDataLineItem item = new ProcessDataLineItem(process, ProcessDataLineItem.NA_Value);
                         _lineItems.Add(pid, item);
                         regenerate = true;
                     }
@@ -731,7 +731,7 @@ namespace Agilent.SA.InstCommonServices
                             // the app exited. This occurs when we have launched a vShost app (due to
                             // VS debug settings), becauses it is a wrapper around it.  These would not
                             // have .StartAnnounceTime, so don't count them.
-                            else if (item.IsXsaVshost && item.StartAnnouceTime == "N/A")
+                            else if (item.IsXsaVshost && item.StartAnnouceTime == ProcessDataLineItem.NA_Value)
                                 val--;
                         }
                     }
