@@ -136,7 +136,7 @@ namespace Agilent.SA.InstCommonServices
             }
             set
             {
-                InstSpecificSecureStorageService.LazyFlushMinutes = (value > 0) ? value : 30;
+                InstSpecificSecureStorageService.LazyFlushMinutes = (value > 0) ? value : InstSpecificSecureStorageService.LazyFlushMinutesDefault;
             }
         }
 
