@@ -72,29 +72,29 @@ namespace Agilent.SA.InstCommonServices
 
             #region for (re-)startup, update metadata from secure storage, if it is there and is newer
             // Update metadata from secure storage, if it is there and is newer
-            string backupFilename2 = GetBackupFilename();
+            string backupFilename = GetBackupFilename();
             if (HasCurrentData)
             {
                 if (_ssService.HasCommonSectionEntry("WaveformLicenseSlotMetadata"))
                 {   // retrieve metadata from secure storage
                     GetMetadata();
                 }
-                else if (File.Exists(backupFilename2))
+                else if (File.Exists(backupFilename))
                 {   // only w/ legit data; retrieve timestamp from backup file
-                    SetMetadataToBackupData(backupFilename2);
+                    SetMetadataToBackupData(backupFilename);
                 }
             }
-            else if (File.Exists(backupFilename2))
+            else if (File.Exists(backupFilename))
             {      // no valid data, but there is a backup file.  Read it into sec.stor. and update timestamp
                 ArrayList data = new ArrayList();
-                bool operationSuccessful = ReadFromBackupFile(backupFilename2, data);
+                bool operationSuccessful = ReadFromBackupFile(backupFilename, data);
                 if (operationSuccessful)
                 {   // retrieved data (possibly empty)
                     byte[] serializedData = SerializeEntry(data, "WaveformLicSlotSystemEncoded");
                     SSFormattedEntry v1Data = new SSFormattedEntry("WaveformLicSlotSystemEncoded", typeof(ArrayList).Name, serializedData);
                     if (_ssService.UpdateCommonSectionEntry(v1Data))
                     {   // saved and committed
-                        SetMetadataToBackupData(backupFilename2);
+                        SetMetadataToBackupData(backupFilename);
                     }
                 }
             }
@@ -667,7 +667,7 @@ namespace Agilent.SA.InstCommonServices
                 }
                 else
                 {
-                    validHeader = ReadCurrentFormatBackupFile(data, validHeader, (file));
+                    validHeader = ReadCurrentFormatBackupFile(data, validHeader, file);
                 }
             }
             catch (Exception e)
@@ -798,8 +798,8 @@ namespace Agilent.SA.InstCommonServices
                 {
                     if (wfmMetadata[0] is DateTime)
                     {
-                        DateTime ftutc = (DateTime)wfmMetadata[0];
-                        sb.AppendFormat("{0} {1}", ftutc.ToShortDateString(), ftutc.ToShortTimeString());
+                        DateTime timestamp = (DateTime)wfmMetadata[0];
+                        sb.AppendFormat("{0} {1}", timestamp.ToShortDateString(), timestamp.ToShortTimeString());
                     }
                     else
                         sb.AppendFormat(" expected DateTime, got {0}", wfmMetadata[0].GetType().Name);
