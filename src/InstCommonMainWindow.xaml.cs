@@ -136,10 +136,9 @@ namespace Agilent.SA.InstCommonServices
 			_logFileName.Text = diagData.LogFileName;
 			_logFileName.IsEnabled = !diagData.LogToFile;
  
-			if ((diagData as ICSDiagRuntimeData) != null)
+			var icsDiagData = diagData as ICSDiagRuntimeData;
+			if (icsDiagData != null)
 			{
-				var icsDiagData = diagData as ICSDiagRuntimeData;
-
 				_logToEventLog.IsChecked = icsDiagData.LogToWindowEventLog;
 			}
 			else
@@ -158,7 +157,7 @@ namespace Agilent.SA.InstCommonServices
 			_notifyIcon.Icon = FromImageSource(Icon);
 			_notifyIcon.Visible = true;
 			_notifyIcon.ContextMenu = new Forms.ContextMenu(
-				new List<Forms.MenuItem> { _notifyIconHideStatus, _notifyIconShowStatus }.ToArray()
+				new Forms.MenuItem[] { _notifyIconHideStatus, _notifyIconShowStatus }
 				);
 			
 			_notifyIcon.DoubleClick += OnNotifyIconShow;
