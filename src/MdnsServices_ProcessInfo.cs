@@ -84,7 +84,7 @@ namespace Agilent.SA.InstCommonServices
         }
 
         public string Key { get { return _sectionName; } }
-        public string Name { get { return (string.IsNullOrEmpty(_sectionName)) ? "<common>" : _sectionName; } }
+        public string Name { get { return (string.IsNullOrEmpty(_sectionName)) ? InstSpecificSecureStorageService.CustomerVisibleCommonSectionName : _sectionName; } }
         public string EntryNames
         {
             get
@@ -176,7 +176,7 @@ namespace Agilent.SA.InstCommonServices
 
         private bool IsCommonSection(string sectionName)
         {
-            if (sectionName == "") return true;
+            if (sectionName == InstSpecificSecureStorageService.CommonSectionName) return true;
             return false;
         }
 

@@ -241,7 +241,7 @@ namespace Agilent.SA.InstCommonServices
             get
             {
                 string name = _name;
-                if (String.IsNullOrEmpty(_name) || _name == "") { name = "<common>"; }
+                if (String.IsNullOrEmpty(_name)) { name = InstSpecificSecureStorageService.CustomerVisibleCommonSectionName; }
                 return String.Format("{0}[{1}]", this.GetType().Name, name);
             }
         }
