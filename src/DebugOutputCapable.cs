@@ -21,7 +21,7 @@ namespace Agilent.SA.InstCommonServices
         public string GetDebugCategory(DateTime timeStamp)
         {
             StringBuilder category = new StringBuilder();
-            category.Append(GetDebugCategory((string)null));
+            category.Append(GetDebugCategory(null));
             category.Append("; ");
             category.Append(timeStamp.ToShortTimeString());
             return category.ToString();

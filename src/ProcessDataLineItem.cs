@@ -359,8 +359,7 @@ namespace Agilent.SA.InstCommonServices
 
                 try
                 {
-                    var tt = _process.TotalProcessorTime;
-                    return tt.ToString();
+                    return _process.TotalProcessorTime.ToString();
                 }
                 catch (Exception e)
                 {

@@ -264,8 +264,7 @@ namespace Agilent.SA.InstCommonServices
 		{
 			get
 			{
-				int xsaProcessCount = _xsaProcessData.XsaProcessCount;
-				return xsaProcessCount;
+				return _xsaProcessData.XsaProcessCount;
 			}
 		}
 
