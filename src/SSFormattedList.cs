@@ -185,10 +185,10 @@ namespace Agilent.SA.InstCommonServices
 
         public bool RemoveEntry(string name)
         {
-            SSFormattedEntry signalToRaise = null;
+            SSFormattedEntry removedEntry = null;
             if (_entries.ContainsKey(name))
             {
-                signalToRaise = _entries[name];
+                removedEntry = _entries[name];
             }
             else
             {
@@ -196,7 +196,7 @@ namespace Agilent.SA.InstCommonServices
             }
 
             bool result = _entries.Remove(name);
-            DiagStatsUtils.DebugReportStatus(TraceLevel.Verbose, this, String.Format("RemoveEntry() {0}", result ? "succeeded" : "failed"), signalToRaise);
+            DiagStatsUtils.DebugReportStatus(TraceLevel.Verbose, this, String.Format("RemoveEntry() {0}", result ? "succeeded" : "failed"), removedEntry);
             return result;
         }
 
