@@ -530,7 +530,6 @@ namespace Agilent.SA.InstCommonServices
 
             lock (m_logStateLock) {
                 m_stopDebugWriteThread = false; // reset for the next round of threading
-                m_doDebugOutput = true;
                 m_debugWriteThread = new Thread(DebugWriteThreadLoop);
                 m_debugWriteThread.IsBackground = false; // go ahead and finish with pending work
                 m_debugWriteThread.Name = "ICSDiagRuntimeData-Logging";
