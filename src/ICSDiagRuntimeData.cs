@@ -552,9 +552,9 @@ namespace Agilent.SA.InstCommonServices
                 m_stopDebugWriteThread = true;
             }
 
-            // Let the write thread drain the queue.
+            // Let the write thread drain the queue while it runs; an entry queued after it has ended is cleared below.
             // The user may return to this and turn on logging again.
-            while (m_debugWriteQueue.Count > 0) {
+            while (m_debugWriteQueue.Count > 0 && m_debugWriteThread.IsAlive) {
                 m_entryReadyForDebugWrite.Set(); // awake the write thread
                 Thread.Sleep(10); // tough guy - give it a chance to work until empty
                 if( !m_stopDebugWriteThread ) {
@@ -659,9 +659,11 @@ namespace Agilent.SA.InstCommonServices
                     MessageLogger.Instance.PublishData(eventLogEntries.ToString(), EventLogEntryType.Information);
                 }
 
-                // Tell the file that we are done with this round of output
-                if (m_logToFile && m_logFile != null) {
-                    m_logFile.Flush();
+                // Tell the file that we are done with this round of output (under the lock: CloseLogFile() may close it meanwhile)
+                lock (m_logStateLock) {
+                    if (m_logToFile && m_logFile != null) {
+                        m_logFile.Flush();
+                    }
                 }
             }
         }
