@@ -973,7 +973,14 @@ namespace Agilent.SA.InstCommonServices
 						string killMsg = String.Format("+{0} sec: siclland.exe still alive, using Kill() to stop", (DateTime.Now - startTime).TotalSeconds.ToString("##0"));
                         DiagStatsUtils.DebugReportStatus(TraceLevel.Info, this, killMsg);
                         StatusHandler.PostStatusMessage(killMsg);
-						siclProcess.Process.Kill();
+						try
+						{
+							siclProcess.Process.Kill();
+						}
+						catch (Exception exc)	// it may have exited meanwhile, or refuse access; the status is finalized below
+						{
+							DiagStatsUtils.DebugReportException(this, "DoStopSiclLanD() Kill()", exc);
+						}
 						first_kill_wait = DateTime.Now.AddSeconds(5);
 					}
 				}
