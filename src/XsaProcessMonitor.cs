@@ -847,10 +847,14 @@ namespace Agilent.SA.InstCommonServices
                 StatusHandler.PostStatusMessage(startStatusMsg);
                 DiagStatsUtils.DebugReportAndLogStatus(TraceLevel.Info, this, startStatusMsg, EventLogEntryType.Information);
                 SiclLanDStatus = SiclLanDStatusEnum.Starting;
+			}
 
-				IsSicl32Ready( DefaultRefreshRate);
+			// wait for the IO Libraries outside the state lock, so the refresh thread and callers are not held up
+			var sicl32Ready = IsSicl32Ready( DefaultRefreshRate);
 
-                if (_monitoring && !_sessionEnding)
+			lock (_stateLock)
+			{
+                if (sicl32Ready && _monitoring && !_sessionEnding)
 					Lan488Server.StartSiclLanServer();
 			}
 
