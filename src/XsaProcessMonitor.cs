@@ -676,7 +676,7 @@ namespace Agilent.SA.InstCommonServices
 			var startTime = DateTime.Now;
 			// don't just enqueue Start and wait, since that will switch us back if it doesn't get to it first
 			SetSiclToState(SiclLanDStatusEnum.Started);
-			while (_sicllandStatus != SiclLanDStatusEnum.Started && ((DateTime.Now - startTime).TotalMilliseconds < timeout && _siclActionQueue.Count > 0) &&  !_sessionEnding)
+			while (_sicllandStatus != SiclLanDStatusEnum.Started && (DateTime.Now - startTime).TotalMilliseconds < timeout &&  !_sessionEnding)
 			{
 				Thread.Sleep(500);
 				if (_siclActionQueue.Count == 0 && _sicllandStatus != SiclLanDStatusEnum.Started)
