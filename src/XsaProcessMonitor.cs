@@ -347,7 +347,6 @@ namespace Agilent.SA.InstCommonServices
                     }
 
                     var waitMsec = cleanupStuckProcessesNow ? 1000 : _refreshRate;
-					cleanupStuckProcessesNow = false;
 
 					_refreshEvent.WaitOne(waitMsec);
 
