@@ -615,6 +615,8 @@ namespace Agilent.SA.InstCommonServices
 
 					try
 					{
+						if (proc != null)
+							proc.Dispose();
 						proc = System.Diagnostics.Process.GetProcessById(procId);
 						if (proc.ProcessName != procName)
 							proc = null;
@@ -654,6 +656,8 @@ namespace Agilent.SA.InstCommonServices
 						// ignore...
 					}
 				}
+				if (proc != null)
+					proc.Dispose();
                 Interlocked.Decrement(ref _forceExitInProcessCount);
 				return;
 			});
