@@ -82,7 +82,7 @@ namespace Agilent.SA.InstCommonServices
             catch (Exception exx)
 			{
 				string errMsg = String.Format("DomainUnhandledExceptionCatcher failed to write to message log, {0}: {1}",
-						exx.GetType().Name, ex.Message);
+						exx.GetType().Name, exx.Message);
 				Trace.WriteLine(errMsg);
             }
 		}

@@ -713,7 +713,7 @@ namespace Agilent.SA.InstCommonServices
 			}
 			catch (Exception secondEx)
 			{
-				string extended = string.Format("Failed to write to message log, {0}: {1}", secondEx.GetType().Name, ex.Message);
+				string extended = string.Format("Failed to write to message log, {0}: {1}", secondEx.GetType().Name, secondEx.Message);
 				Trace.WriteLine(extended);
 			}
 		}
