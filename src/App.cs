@@ -187,8 +187,9 @@ namespace Agilent.SA.InstCommonServices
         {
             int iRetries = 0;
             bool bCreated = false;
-            while (bCreated == false && iRetries++ < 5)
+            while (bCreated == false && iRetries < 5)
             {
+                iRetries++;
                 try
                 {
                     xSAChannel.RegisterIpv4Ipv6ServerChannels("xSACommonServices", _servicesPort);
@@ -198,8 +199,11 @@ namespace Agilent.SA.InstCommonServices
                 {
                     MessageLogger.Instance.PublishData("Unable to Register Channel " + _servicesPort.ToString(), EventLogEntryType.Error);
                     MessageLogger.Instance.PublishException(ex);
-                    Thread.Sleep(2000);
-                    _servicesPort = PortUtil.GetNextAvailablePort(0);
+                    if (iRetries < 5)
+                    {   // try another port, except after the last attempt, so that the port reported below is the one tried
+                        Thread.Sleep(2000);
+                        _servicesPort = PortUtil.GetNextAvailablePort(0);
+                    }
                 }
             }
 
