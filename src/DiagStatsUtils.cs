@@ -149,11 +149,9 @@ namespace Agilent.SA.InstCommonServices
             }
 
             IDiagRuntimeData diagStats = GetDiagStats();
-            if (diagStats == null) {
-                return;
+            if (diagStats != null) {
+                diagStats.AddCodeMarker(DiagRuntimeCategory.ApplicationComm, fromClass.DebugName, msg);
             }
-                        
-            diagStats.AddCodeMarker(DiagRuntimeCategory.ApplicationComm, fromClass.DebugName, msg);
 
             string sourceName = fromClass.DebugName;
             if (fromClass is PropertyChangedBase) {
