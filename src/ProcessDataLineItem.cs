@@ -457,6 +457,7 @@ namespace Agilent.SA.InstCommonServices
             }
             catch (System.Exception exc)
             {
+                result = false;
                 DiagStatsUtils.DebugReportException(this, "SilentlyCloseXSA()", exc);
             }
             finally
