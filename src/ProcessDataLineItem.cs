@@ -520,7 +520,7 @@ namespace Agilent.SA.InstCommonServices
             {
                 return;
             }
-            string msg = string.Format("accessing {0} for PID {1}", ex.GetType().Name, propertyName, _process.Id, ex.Message);
+            string msg = string.Format("accessing {0} for PID {1}", propertyName, _process.Id);
             DiagStatsUtils.DebugReportException(this, msg, ex);
         }
 
