@@ -706,7 +706,10 @@ namespace Agilent.SA.InstCommonServices
 
         internal bool Tracking(int pid)
         {
-            return _lineItems.ContainsKey(pid);
+            lock (_stateLock)
+            {
+                return _lineItems.ContainsKey(pid);
+            }
         }
 
         internal int XsaProcessCount
