@@ -148,10 +148,11 @@ namespace Agilent.SA.InstCommonServices
             if (_sectionName != immutableSection.SectionName)
                 return false;
 
+            // clearing existing entries is a change too, even when no entry is added back
+            bool changed = clearExisting && _entries.Count > 0;
             if (clearExisting)
                 _entries.Clear();
 
-            bool changed = false;
             foreach (string entryName in immutableSection.EntryNames)
             {
                 // Don't add in entries that are meant to exist only in the common section
