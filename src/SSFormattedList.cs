@@ -440,7 +440,7 @@ namespace Agilent.SA.InstCommonServices
 
             _exiting = true;
             _messagePosted.Set();
-            _resetStatusThread.Join();
+            if (_resetStatusThread != null) { _resetStatusThread.Join(); }   // only the first instance has the thread
 
             if (timer != null) { timer.Stop(); }
         }
