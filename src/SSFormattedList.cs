@@ -441,6 +441,7 @@ namespace Agilent.SA.InstCommonServices
             _exiting = true;
             _messagePosted.Set();
             if (_resetStatusThread != null) { _resetStatusThread.Join(); }   // only the first instance has the thread
+            _messagePosted.Close();
 
             if (timer != null) { timer.Stop(); }
         }
