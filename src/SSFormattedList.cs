@@ -318,30 +318,36 @@ namespace Agilent.SA.InstCommonServices
 
         internal void FireAllChanged(bool isDirty)
         {
-            foreach (var section in _sections.Values)
+            lock (_stateLock)
             {
-                section.FireEntriesChanged(isDirty);
+                foreach (var section in _sections.Values)
+                {
+                    section.FireEntriesChanged(isDirty);
+                }
             }
         }
 
         internal object[] CreateSerializedData()
         {
             var list = new SSFormattedList("<SerializeAllSections>");
-            foreach (var key in _sections.Keys)
+            lock (_stateLock)
             {
-                var section = _sections[key];
-                if (String.IsNullOrEmpty(key))
+                foreach (var key in _sections.Keys)
                 {
-                    foreach (var entry in section.Values)
+                    var section = _sections[key];
+                    if (String.IsNullOrEmpty(key))
                     {
-                        list.AddEntry(entry);
+                        foreach (var entry in section.Values)
+                        {
+                            list.AddEntry(entry);
+                        }
                     }
+                    else
+                    {
+                        list.AddEntry(_sections[key].CreateSerializedData());
+                    }
+                    
                 }
-                else
-                {
-                    list.AddEntry(_sections[key].CreateSerializedData());
-                }
-                
             }
             var data = list.Pack(true);
 
@@ -351,17 +357,23 @@ namespace Agilent.SA.InstCommonServices
 
         internal void ClearDirtyFlag()
         {
-            foreach (var section in _sections.Values)
+            lock (_stateLock)
             {
-                section.IsDirty = false;
+                foreach (var section in _sections.Values)
+                {
+                    section.IsDirty = false;
+                }
             }
         }
 
         internal bool GetDirtyFlag()
         {
-            foreach (var section in _sections.Values)
+            lock (_stateLock)
             {
-                if (section.IsDirty) {return true;}
+                foreach (var section in _sections.Values)
+                {
+                    if (section.IsDirty) {return true;}
+                }
             }
             return false;
         }
