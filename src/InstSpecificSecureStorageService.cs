@@ -100,7 +100,10 @@ namespace Agilent.SA.InstCommonServices
             if (!_ssInitialized)
             {
                 ReadSecureStorage();
-                return new InstSpecificSecureStorageSection(name, new string[0], new string[0], null);
+                if (!_ssInitialized)
+                {
+                    return new InstSpecificSecureStorageSection(name, new string[0], new string[0], null);
+                }
             }
             InstSpecificSecureStorageSection output = null;
             lock (_stateLock)
